@@ -1,0 +1,55 @@
+using System.Net;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using JalvoRio.Data;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace JalvoRio.Tests
+{
+    // The app as Program joins it, on a MariaDB database of its own (dropped at the start of each run)
+    public class AppFactory : WebApplicationFactory<Program>
+    {
+        public const string TestConnection = "Server=localhost;Database=jalvorio_test;User=jalvorio;Password=jalvorio";
+
+        public AppFactory()
+        {
+            AppDbContext.ConnectionString = TestConnection;
+            using var db = new AppDbContext();
+            db.Database.EnsureDeleted();
+        }
+
+        protected override void ConfigureWebHost(IWebHostBuilder builder)
+        {
+            builder.UseSetting("ConnectionStrings:DefaultConnection", TestConnection);
+        }
+    }
+
+    [CollectionDefinition("app")]
+    public class AppCollection : ICollectionFixture<AppFactory> { }
+
+    [Collection("app")]
+    public abstract class AppTest
+    {
+        protected readonly AppFactory Factory;
+
+        protected AppTest(AppFactory factory)
+        {
+            Factory = factory;
+        }
+
+        protected async Task<HttpClient> SignIn(string username = "admin", string password = "admin123")
+        {
+            var client = Factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+            var response = await Post(client, "/Account/Login", ("username", username), ("password", password));
+            Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+            return client;
+        }
+
+        protected static Task<HttpResponseMessage> Post(HttpClient client, string url, params (string Key, string Value)[] fields)
+        {
+            return client.PostAsync(url, new FormUrlEncodedContent(fields.Select(f => KeyValuePair.Create(f.Key, f.Value))));
+        }
+    }
+}
