@@ -15,8 +15,8 @@ namespace JalvoRio.Controllers
             {
                 var notifikasi = db.Notifications
                     .Where(n => n.Username == currentUser)
-                    // SQL membaca Ticks (BigInt) yang 100% konsisten antar Windows & VPS
-                    .OrderByDescending(n => n.CreatedAt.Ticks)
+                    // Urutkan langsung di SQL menurut waktu dibuat (Ticks tidak bisa diterjemahkan ke SQL)
+                    .OrderByDescending(n => n.CreatedAt)
                     .Take(10)
                     .Select(n => new {
                         msg = n.Message,

@@ -2,6 +2,7 @@ using System.Net;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using JalvoRio.Data;
+using JalvoRio.Models;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -45,6 +46,19 @@ namespace JalvoRio.Tests
             var response = await Post(client, "/Account/Login", ("username", username), ("password", password));
             Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
             return client;
+        }
+
+        protected static string Unique(string prefix)
+        {
+            return prefix + Guid.NewGuid().ToString("N")[..8];
+        }
+
+        // A new user, made by the admin through /User/Create, and a client signed in as that user
+        protected async Task<(HttpClient Client, string Name)> NewUser(UserRole role = UserRole.CPAN)
+        {
+            var name = Unique("user");
+            await Post(await SignIn(), "/User/Create", ("Username", name), ("Password", "rahasia"), ("Role", role.ToString()));
+            return (await SignIn(name, "rahasia"), name);
         }
 
         protected static Task<HttpResponseMessage> Post(HttpClient client, string url, params (string Key, string Value)[] fields)
