@@ -38,6 +38,7 @@ namespace JalvoRio.Tests
         protected AppTest(AppFactory factory)
         {
             Factory = factory;
+            Factory.StartServer();
         }
 
         protected async Task<HttpClient> SignIn(string username = "admin", string password = "admin123")
