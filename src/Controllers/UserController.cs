@@ -34,6 +34,7 @@ namespace JalvoRio.Controllers
             }
 
             GlobalData.UserDb.Add(model);
+            GlobalData.SaveDatabase();
             return RedirectToAction("Index");
         }
 
@@ -44,6 +45,7 @@ namespace JalvoRio.Controllers
             if (user != null && user.Username != User.Identity.Name)
             {
                 GlobalData.UserDb.Remove(user);
+                GlobalData.SaveDatabase();
             }
             return RedirectToAction("Index");
         }
@@ -72,6 +74,7 @@ namespace JalvoRio.Controllers
                 db.Database.ExecuteSqlRaw("ALTER TABLE StockOpnames AUTO_INCREMENT = 1;");
                 db.Database.ExecuteSqlRaw("ALTER TABLE IncomingTransactions AUTO_INCREMENT = 1;");
             }
+            GlobalData.LoadDatabase();
 
             TempData["Message"] = "Seluruh data gudang telah dihapus total dan ID telah direset.";
 
