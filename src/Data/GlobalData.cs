@@ -7,6 +7,7 @@ namespace JalvoRio.Data
     // Data gudang di memori, dimuat dari database saat start dan disimpan lewat SaveDatabase()
     public static class GlobalData
     {
+        private static readonly object dbLock = new();
         private static AppDbContext db;
 
         public static List<AppUser> UserDb { get; private set; }
@@ -18,20 +19,23 @@ namespace JalvoRio.Data
 
         public static void LoadDatabase()
         {
-            db?.Dispose();
-            db = new AppDbContext();
-            UserDb = db.Users.ToList();
-            StockDb = db.Stocks.ToList();
-            OutboundDb = db.OutboundTransactions.ToList();
-            ProcurementDbRequests = db.ProcurementRequests.ToList();
-            MtcDbRequests = db.MtcRequests.ToList();
-            OpnameDb = db.StockOpnames.ToList();
+            lock (dbLock)
+            {
+                db?.Dispose();
+                db = new AppDbContext();
+                UserDb = db.Users.ToList();
+                StockDb = db.Stocks.ToList();
+                OutboundDb = db.OutboundTransactions.ToList();
+                ProcurementDbRequests = db.ProcurementRequests.ToList();
+                MtcDbRequests = db.MtcRequests.ToList();
+                OpnameDb = db.StockOpnames.ToList();
+            }
         }
 
         // Baris baru disisipkan (Id baru masuk ke objek yang sama), yang berubah diperbarui, yang dihapus dari list ikut dihapus
         public static void SaveDatabase()
         {
-            lock (db)
+            lock (dbLock)
             {
                 Sync(db.Users, UserDb);
                 Sync(db.Stocks, StockDb);
