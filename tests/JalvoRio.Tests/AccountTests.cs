@@ -1,5 +1,4 @@
 using System.Net;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
 
 namespace JalvoRio.Tests
@@ -20,8 +19,7 @@ namespace JalvoRio.Tests
         [Fact]
         public async Task WrongPasswordShowsTheFormAgainAndSignsNobodyIn()
         {
-            var client = Factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-            var response = await Post(client, "/Account/Login", ("username", "admin"), ("password", "salah"));
+            var (client, response) = await Login("admin", "salah");
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.Contains("Username atau password salah!", await response.Content.ReadAsStringAsync());
 

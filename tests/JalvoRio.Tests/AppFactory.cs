@@ -41,10 +41,16 @@ namespace JalvoRio.Tests
             Factory.StartServer();
         }
 
-        protected async Task<HttpClient> SignIn(string username = "admin", string password = "admin123")
+        // The login form posted from a new client that keeps its cookies and follows no redirect
+        protected async Task<(HttpClient Client, HttpResponseMessage Response)> Login(string username, string password)
         {
             var client = Factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-            var response = await Post(client, "/Account/Login", ("username", username), ("password", password));
+            return (client, await Post(client, "/Account/Login", ("username", username), ("password", password)));
+        }
+
+        protected async Task<HttpClient> SignIn(string username = "admin", string password = "admin123")
+        {
+            var (client, response) = await Login(username, password);
             Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
             return client;
         }

@@ -1,5 +1,4 @@
 using System.Net;
-using Microsoft.AspNetCore.Mvc.Testing;
 using JalvoRio.Data;
 using JalvoRio.Models;
 using Xunit;
@@ -13,8 +12,7 @@ namespace JalvoRio.Tests
 
         private async Task<bool> CanSignIn(string username, string password)
         {
-            var client = Factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-            return (await Post(client, "/Account/Login", ("username", username), ("password", password))).StatusCode == HttpStatusCode.Redirect;
+            return (await Login(username, password)).Response.StatusCode == HttpStatusCode.Redirect;
         }
 
         [Fact]
