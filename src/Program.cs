@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Authentication.Cookies;
+using Microsoft.AspNetCore.Identity;
 using JalvoRio.Data;
 using JalvoRio.Models;
 
@@ -30,7 +31,7 @@ using (var db = new AppDbContext())
 GlobalData.LoadDatabase();
 if (GlobalData.UserDb.Count == 0)
 {
-    GlobalData.UserDb.Add(new AppUser { Username = "admin", Password = "admin123", Role = UserRole.MasterAdmin });
+    GlobalData.UserDb.Add(new AppUser { Username = "admin", Password = new PasswordHasher<AppUser>().HashPassword(null, "admin123"), Role = UserRole.MasterAdmin });
     GlobalData.SaveDatabase();
 }
 

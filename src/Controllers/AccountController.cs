@@ -1,8 +1,10 @@
 using System.Security.Claims;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
+using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using JalvoRio.Data;
+using JalvoRio.Models;
 
 namespace JalvoRio.Controllers
 {
@@ -17,8 +19,8 @@ namespace JalvoRio.Controllers
         [HttpPost]
         public async Task<IActionResult> Login(string username, string password)
         {
-            var user = GlobalData.UserDb.FirstOrDefault(u => u.Username == username && u.Password == password);
-            if (user == null)
+            var user = GlobalData.UserDb.FirstOrDefault(u => u.Username == username);
+            if (user == null || new PasswordHasher<AppUser>().VerifyHashedPassword(user, user.Password, password ?? "") == PasswordVerificationResult.Failed)
             {
                 ViewBag.Error = "Username atau password salah!";
                 return View();

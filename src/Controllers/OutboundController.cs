@@ -39,7 +39,7 @@ namespace JalvoRio.Controllers
 
             if (existing != null)
             {
-                if (existing.Quantity >= model.Quantity)
+                if (model.Quantity > 0 && existing.Quantity >= model.Quantity)
                 {
                     existing.Quantity -= model.Quantity;
                     existing.LastUpdated = DateTime.Now;
@@ -48,7 +48,7 @@ namespace JalvoRio.Controllers
                     model.Category = model.Category ?? existing.Category;
                     model.Id = outDb.Count > 0 ? outDb.Max(o => o.Id) + 1 : 1;
                     model.TransDate = DateTime.Now;
-                    model.UserRole = User.IsInRole("MasterAdmin") ? "Master Admin" : "Staff Gudang";
+                    model.UserRole = User.IsInRole("MasterAdmin") ? "Master Admin" : (User.IsInRole("Supervisor") ? "Supervisor" : "Staff Gudang");
 
                     outDb.Add(model);
                     GlobalData.SaveDatabase();
@@ -58,7 +58,7 @@ namespace JalvoRio.Controllers
                 }
                 else
                 {
-                    ModelState.AddModelError("Quantity", $"Stok tidak cukup! Tersedia: {existing.Quantity} {existing.Unit}");
+                    ModelState.AddModelError("Quantity", model.Quantity > 0 ? $"Stok tidak cukup! Tersedia: {existing.Quantity} {existing.Unit}" : "Jumlah harus lebih dari 0!");
                 }
             }
             else

@@ -138,12 +138,12 @@ namespace JalvoRio.Controllers
             var dbRequests = GlobalData.ProcurementDbRequests;
             var req = dbRequests.FirstOrDefault(x => x.Id == id);
 
-            if (req != null)
+            if (req != null && req.Status == RequestStatus.Approved && req.StatusProses != ProcurementStatus.Selesai)
             {
                 req.StatusProses = ProcurementStatus.Selesai;
 
                 var dbStock = GlobalData.StockDb;
-                var existing = dbStock.FirstOrDefault(s => s.SKU == req.SKU && s.Group == "PROCUREMENT");
+                var existing = dbStock.FirstOrDefault(s => s.SKU == req.SKU && s.Unit == req.RequestUnit && s.Group == "PROCUREMENT");
 
                 if (existing != null)
                 {
@@ -210,6 +210,11 @@ namespace JalvoRio.Controllers
             {
                 string original = Path.GetFileNameWithoutExtension(fileUpload.FileName);
                 string extension = Path.GetExtension(fileUpload.FileName);
+                if (!new[] { ".jpg", ".jpeg", ".png", ".gif", ".bmp", ".webp" }.Contains(extension.ToLowerInvariant()))
+                {
+                    TempData["ErrorMessage"] = "File harus berupa gambar (jpg, jpeg, png, gif, bmp, webp).";
+                    return RedirectToAction("Create");
+                }
                 string fileName = $"{original}_{DateTime.Now.Ticks}{extension}";
 
                 string filePath = Path.Combine(uploadFolder, fileName);
@@ -221,6 +226,10 @@ namespace JalvoRio.Controllers
 
                 model.ImagePath = "/uploads/" + fileName;
             }
+
+            model.RequestorName = User.Identity?.Name ?? "";
+            model.Status = RequestStatus.Pending;
+            model.StatusProses = ProcurementStatus.BelumDibeli;
 
             // Menggunakan Add() Entity Framework
             GlobalData.ProcurementDbRequests.Add(model);

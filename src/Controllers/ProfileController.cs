@@ -1,6 +1,8 @@
 using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using JalvoRio.Data;
+using JalvoRio.Models;
 
 namespace JalvoRio.Controllers
 {
@@ -35,9 +37,15 @@ namespace JalvoRio.Controllers
                 return RedirectToAction("Index");
             }
 
-            if (oldPassword == null || user.Password != oldPassword)
+            if (oldPassword == null || new PasswordHasher<AppUser>().VerifyHashedPassword(user, user.Password, oldPassword) == PasswordVerificationResult.Failed)
             {
                 TempData["ErrorMessage"] = "Password lama tidak sesuai.";
+                return RedirectToAction("Index");
+            }
+
+            if (string.IsNullOrEmpty(newPassword))
+            {
+                TempData["ErrorMessage"] = "Password baru tidak boleh kosong.";
                 return RedirectToAction("Index");
             }
 
@@ -47,8 +55,8 @@ namespace JalvoRio.Controllers
                 return RedirectToAction("Index");
             }
 
-            // Simpan kata sandi dari kolom input baru ke database
-            user.Password = newPassword;
+            // Simpan hash kata sandi dari kolom input baru ke database
+            user.Password = new PasswordHasher<AppUser>().HashPassword(user, newPassword);
             GlobalData.SaveDatabase();
 
             TempData["SuccessMessage"] = "Password berhasil diperbarui!";

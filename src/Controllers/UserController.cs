@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using JalvoRio.Data;
@@ -33,6 +34,7 @@ namespace JalvoRio.Controllers
                 return View(model);
             }
 
+            model.Password = new PasswordHasher<AppUser>().HashPassword(model, model.Password ?? "");
             GlobalData.UserDb.Add(model);
             GlobalData.SaveDatabase();
             return RedirectToAction("Index");

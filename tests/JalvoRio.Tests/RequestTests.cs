@@ -19,16 +19,20 @@ namespace JalvoRio.Tests
                 : GlobalData.MtcDbRequests.Cast<PurchaseRequest>().ToList();
         }
 
-        private static async Task<PurchaseRequest> Create(HttpClient client, string controller, string name, string batch, byte[] image = null)
+        private static async Task<PurchaseRequest> Create(HttpClient client, string controller, string batch, byte[] image = null, params (string Key, string Value)[] extra)
         {
             var sku = Unique("SKU-");
             var form = new MultipartFormDataContent
             {
-                { new StringContent(name), "RequestorName" }, { new StringContent(batch), "BatchNo" },
+                { new StringContent(batch), "BatchNo" },
                 { new StringContent("Barang " + sku), "ItemName" }, { new StringContent(sku), "SKU" },
                 { new StringContent("4"), "Quantity" }, { new StringContent("pcs"), "RequestUnit" },
                 { new StringContent("Rak A"), "RequestLocation" }
             };
+            foreach (var (key, value) in extra)
+            {
+                form.Add(new StringContent(value), key);
+            }
             if (image != null)
             {
                 form.Add(new ByteArrayContent(image), "fileUpload", "foto.png");
@@ -44,22 +48,28 @@ namespace JalvoRio.Tests
         }
 
         [Theory, MemberData(nameof(Controllers))]
-        public async Task CreateSavesTheRequestAndServesItsImage(string controller)
+        public async Task CreateSavesAPendingRequestOfTheSignedInUserAndServesItsImageButNoOtherFile(string controller)
         {
             var (cpan, name) = await NewUser();
             var image = new byte[] { 137, 80, 78, 71, 1, 2, 3 };
-            var withImage = await Create(cpan, controller, name, "B1", image);
-            var withoutImage = await Create(cpan, controller, name, "B1");
+            var withImage = await Create(cpan, controller, "B1", image);
+            var withoutImage = await Create(cpan, controller, "B1", null, ("RequestorName", "admin"), ("Status", "Approved"));
 
             Assert.True(withImage.Id > 0 && withoutImage.Id > withImage.Id);
-            Assert.Equal(RequestStatus.Pending, withImage.Status);
+            Assert.Equal((RequestStatus.Pending, RequestStatus.Pending), (withImage.Status, withoutImage.Status));
             Assert.StartsWith("/uploads/foto_", withImage.ImagePath);
             Assert.Null(withoutImage.ImagePath);
             Assert.Equal(image, await cpan.GetByteArrayAsync(withImage.ImagePath));
             Assert.Contains(withoutImage.ItemName, await cpan.GetStringAsync($"/{controller}/Create"));
 
+            var sku = Unique("HTML-");
+            var htmlFile = new MultipartFormDataContent { { new StringContent(sku), "SKU" }, { new ByteArrayContent("<p>catatan</p>"u8.ToArray()), "fileUpload", "catatan.html" } };
+            Assert.Equal($"/{controller}/Create", (await cpan.PostAsync($"/{controller}/Create", htmlFile)).Headers.Location?.OriginalString);
+            Assert.Contains("File harus berupa gambar", await cpan.GetStringAsync($"/{controller}/Create"));
+            Assert.DoesNotContain(Requests(controller), r => r.SKU == sku);
+
             GlobalData.LoadDatabase();
-            Assert.Equal(name, Requests(controller).Single(r => r.Id == withImage.Id).RequestorName);
+            Assert.Equal(name, Requests(controller).Single(r => r.Id == withoutImage.Id).RequestorName);
         }
 
         [Theory, MemberData(nameof(Controllers))]
@@ -68,8 +78,8 @@ namespace JalvoRio.Tests
             var (alice, aliceName) = await NewUser();
             var (_, bobName) = await NewUser();
             var batch = Unique("B");
-            var mine = await Create(alice, controller, aliceName, batch);
-            var other = await Create(await SignIn(bobName, "rahasia"), controller, bobName, batch);
+            var mine = await Create(alice, controller, batch);
+            var other = await Create(await SignIn(bobName, "rahasia"), controller, batch);
             var admin = await SignIn();
             await admin.GetAsync($"/{controller}/ApproveRequest?id={mine.Id}&approve=true");
 
@@ -94,8 +104,8 @@ namespace JalvoRio.Tests
         public async Task ApproveAndRejectSetTheStatusAndNotifyTheRequestor(string controller)
         {
             var (cpan, name) = await NewUser();
-            var approved = await Create(cpan, controller, name, "B1");
-            var rejected = await Create(cpan, controller, name, "B1");
+            var approved = await Create(cpan, controller, "B1");
+            var rejected = await Create(cpan, controller, "B1");
             var admin = await SignIn();
 
             await admin.GetAsync($"/{controller}/ApproveRequest?id={approved.Id}&approve=true");
@@ -112,7 +122,7 @@ namespace JalvoRio.Tests
         public async Task UpdateStatusChangesProgressAndNotifies(string controller)
         {
             var (cpan, name) = await NewUser();
-            var request = await Create(cpan, controller, name, "B1");
+            var request = await Create(cpan, controller, "B1");
 
             await Post(await SignIn(), $"/{controller}/UpdateStatus", ("id", request.Id.ToString()), ("status", "BarangDatang"));
 
@@ -122,28 +132,31 @@ namespace JalvoRio.Tests
         }
 
         [Theory, MemberData(nameof(Controllers))]
-        public async Task MasukkanKeStokAddsTheQuantityToTheStockOfItsGroup(string controller)
+        public async Task MasukkanKeStokAddsTheQuantityOfAnApprovedRequestOnceToTheStockOfItsGroup(string controller)
         {
             var (cpan, name) = await NewUser();
-            var first = await Create(cpan, controller, name, "B1");
+            var first = await Create(cpan, controller, "B1");
             var admin = await SignIn();
 
+            await admin.GetAsync($"/{controller}/MasukkanKeStok?id={first.Id}");
+            Assert.DoesNotContain(GlobalData.StockDb, s => s.SKU == first.SKU);
+            await admin.GetAsync($"/{controller}/ApproveRequest?id={first.Id}&approve=true");
             await admin.GetAsync($"/{controller}/MasukkanKeStok?id={first.Id}");
             var stock = GlobalData.StockDb.Single(s => s.SKU == first.SKU);
             Assert.Equal((4, controller == "Procurement" ? "PROCUREMENT" : "MTC"), (stock.Quantity, stock.Group));
             Assert.Equal(ProcurementStatus.Selesai, first.StatusProses);
 
             await admin.GetAsync($"/{controller}/MasukkanKeStok?id={first.Id}");
-            Assert.Equal(8, GlobalData.StockDb.Single(s => s.SKU == first.SKU).Quantity);
+            Assert.Equal(4, GlobalData.StockDb.Single(s => s.SKU == first.SKU).Quantity);
             using var db = new AppDbContext();
-            Assert.Equal(8, db.Stocks.Single(s => s.SKU == first.SKU).Quantity);
+            Assert.Equal(4, db.Stocks.Single(s => s.SKU == first.SKU).Quantity);
         }
 
         [Theory, MemberData(nameof(Controllers))]
         public async Task ReturBarangMarksTheRequestReturnedWithItsReason(string controller)
         {
             var (cpan, name) = await NewUser();
-            var request = await Create(cpan, controller, name, "B1");
+            var request = await Create(cpan, controller, "B1");
 
             await Post(await SignIn(), $"/{controller}/ReturBarang", ("id", request.Id.ToString()), ("alasanRetur", "Barang cacat"));
 
@@ -155,7 +168,7 @@ namespace JalvoRio.Tests
         public async Task CpanIsRefusedTheAdminActionsAndAnUnknownIdChangesNothing(string controller)
         {
             var (cpan, name) = await NewUser();
-            var request = await Create(cpan, controller, name, "B1");
+            var request = await Create(cpan, controller, "B1");
             var id = request.Id.ToString();
 
             Assert.Equal(HttpStatusCode.Forbidden, (await cpan.GetAsync($"/{controller}/ApproveRequest?id={id}&approve=true")).StatusCode);

@@ -34,6 +34,7 @@ namespace JalvoRio.Tests
             GlobalData.LoadDatabase();
             Assert.True(await CanSignIn(name, "rahasia"));
             Assert.Equal(UserRole.StaffGudang, GlobalData.UserDb.Single(u => u.Username == name).Role);
+            Assert.NotEqual("rahasia", GlobalData.UserDb.Single(u => u.Username == name).Password);
 
             var again = await Post(await SignIn(), "/User/Create", ("Username", name), ("Password", "lain"), ("Role", "CPAN"));
             Assert.Contains("Username sudah ada!", await again.Content.ReadAsStringAsync());
@@ -83,7 +84,8 @@ namespace JalvoRio.Tests
                     || db.MtcRequests.Any() || db.StockOpnames.Any() || db.IncomingTransactions.Any());
             }
 
-            await Post(cpan, "/Procurement/Create", ("RequestorName", name), ("SKU", "RESET-2"));
+            await Post(cpan, "/Procurement/Create", ("SKU", "RESET-2"));
+            await admin.GetAsync("/Procurement/ApproveRequest?id=1&approve=true");
             await admin.GetAsync("/Procurement/MasukkanKeStok?id=1");
             await Post(admin, "/StockOpname/Create", ("SKU", "RESET-2"), ("Location", "X"), ("Actual", "0"));
             Assert.Equal(new[] { 1, 1, 1 }, new[] { GlobalData.ProcurementDbRequests[0].Id, GlobalData.StockDb[0].Id, GlobalData.OpnameDb[0].Id });
@@ -116,6 +118,7 @@ namespace JalvoRio.Tests
             GlobalData.LoadDatabase();
             Assert.True(await CanSignIn(name, "baru"));
             Assert.False(await CanSignIn(name, "rahasia"));
+            Assert.NotEqual("baru", GlobalData.UserDb.Single(u => u.Username == name).Password);
         }
 
         [Fact]
