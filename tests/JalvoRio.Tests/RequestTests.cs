@@ -134,7 +134,7 @@ namespace JalvoRio.Tests
         [Theory, MemberData(nameof(Controllers))]
         public async Task MasukkanKeStokAddsTheQuantityOfAnApprovedRequestOnceToTheStockOfItsGroup(string controller)
         {
-            var (cpan, name) = await NewUser();
+            var (cpan, _) = await NewUser();
             var first = await Create(cpan, controller, "B1");
             var admin = await SignIn();
 
@@ -155,7 +155,7 @@ namespace JalvoRio.Tests
         [Theory, MemberData(nameof(Controllers))]
         public async Task ReturBarangMarksTheRequestReturnedWithItsReason(string controller)
         {
-            var (cpan, name) = await NewUser();
+            var (cpan, _) = await NewUser();
             var request = await Create(cpan, controller, "B1");
 
             await Post(await SignIn(), $"/{controller}/ReturBarang", ("id", request.Id.ToString()), ("alasanRetur", "Barang cacat"));
