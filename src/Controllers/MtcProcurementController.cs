@@ -1,7 +1,7 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
-using JalvoRio.Data; // PASTIKAN INI ADA
-using Microsoft.EntityFrameworkCore; // PASTIKAN INI ADA
+using JalvoRio.Data;
+using Microsoft.EntityFrameworkCore;
 using JalvoRio.Models;
 
 namespace JalvoRio.Controllers
@@ -24,7 +24,6 @@ namespace JalvoRio.Controllers
             }
             ViewBag.UserProfile = userProfile;
 
-            // PENTING: Menggunakan database langsung, bukan dummy!
             var dbRequests = GlobalData.MtcDbRequests;
 
             IEnumerable<MtcRequest> resultList;
@@ -53,7 +52,7 @@ namespace JalvoRio.Controllers
             return View(resultList.Distinct().ToList());
         }
 
-        // --- ACTION APPROVE (Diperbaiki agar Baku) ---
+        // --- ACTION APPROVE ---
         [Authorize(Roles = "MasterAdmin,Supervisor,StaffGudang")]
         public IActionResult ApproveRequest(int id, bool approve)
         {

@@ -33,7 +33,7 @@ namespace JalvoRio.Controllers
             var stockDb = GlobalData.StockDb;
             var outDb = GlobalData.OutboundDb;
 
-            // PERBAIKAN: Perketat pencarian stok dengan filter Unit.
+            // Pencarian stok disaring dengan SKU dan Unit.
             // Ini mencegah unit berbeda menindih data stok yang sama.
             var existing = stockDb.FirstOrDefault(s => s.SKU == model.SKU && s.Unit == model.Unit);
 
@@ -72,7 +72,7 @@ namespace JalvoRio.Controllers
         }
 
         // ========================================================================
-        // APUS RIWAYAT KELURAR BARANG
+        // HAPUS RIWAYAT KELUAR BARANG
         // ========================================================================
         [Authorize(Roles = "MasterAdmin,Supervisor,StaffGudang")]
         public IActionResult Delete(int id)

@@ -23,7 +23,7 @@ namespace JalvoRio.Controllers
             return View();
         }
 
-        // 3. Proses Simpan & Sinkronisasi Stok Otomatis (BARU)
+        // 3. Proses Simpan & Sinkronisasi Stok Otomatis
         [HttpPost]
         public IActionResult Create(StockOpname model)
         {
