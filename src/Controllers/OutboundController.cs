@@ -39,7 +39,11 @@ namespace JalvoRio.Controllers
 
             if (existing != null)
             {
-                if (model.Quantity > 0 && existing.Quantity >= model.Quantity)
+                if (model.Quantity <= 0)
+                {
+                    ModelState.AddModelError("Quantity", "Jumlah harus lebih dari 0!");
+                }
+                else if (existing.Quantity >= model.Quantity)
                 {
                     existing.Quantity -= model.Quantity;
                     existing.LastUpdated = DateTime.Now;
@@ -58,7 +62,7 @@ namespace JalvoRio.Controllers
                 }
                 else
                 {
-                    ModelState.AddModelError("Quantity", model.Quantity > 0 ? $"Stok tidak cukup! Tersedia: {existing.Quantity} {existing.Unit}" : "Jumlah harus lebih dari 0!");
+                    ModelState.AddModelError("Quantity", $"Stok tidak cukup! Tersedia: {existing.Quantity} {existing.Unit}");
                 }
             }
             else
